@@ -887,7 +887,7 @@ namespace common.spapi
         /// <returns></returns>
         public async Task<List<AmazonItemOffers>> GetItemOfferFromASIN(string _asin, string _itemcondition = "New", Action<int> _progress = null)
         {
-            return await GetItemOfferFromASIN(new List<string>() { _asin }, _itemcondition);
+            return await GetItemOfferFromASIN(new List<string>() { _asin }, _itemcondition, _progress);
         }
 
         /// <summary>
