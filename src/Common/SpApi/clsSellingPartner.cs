@@ -48,6 +48,14 @@ namespace common.spapi
         /// リージョン
         /// </summary>
         public string AWSRegion { get; set; } = "us-west-2";
+        /// <summary>
+        /// LWA認証エンドポイント
+        /// </summary>
+        public string AuthEndpoint { get; set; } = "https://api.amazon.com";
+        /// <summary>
+        /// SP-APIエンドポイント
+        /// </summary>
+        public string Endpoint { get; set; } = "https://sellingpartnerapi-fe.amazon.com";
 
         private TimeLimiter rlSearchCatalogItems;
         private TimeLimiter rlItemOfferBatch;
@@ -82,7 +90,7 @@ namespace common.spapi
             string sResponse = "";
             List<Parameter> lstHeaders = new List<Parameter>();
 
-            var sClient = new RestClient("https://api.amazon.com");
+            var sClient = new RestClient(AuthEndpoint);
 
             var sRequest = new RestRequest("/auth/o2/token", Method.Post);
             sRequest.AddParameter("grant_type", "refresh_token", true);
@@ -216,7 +224,7 @@ namespace common.spapi
             var rc = await getAccessToken();
             if (rc.Item1 == true)
             {
-                var sClient = new RestClient("https://sellingpartnerapi-fe.amazon.com");
+                var sClient = new RestClient(Endpoint);
                 var sRequest = new RestRequest(_path, _method);
                 sRequest.AddHeader("x-amz-access-token", access_token);
 
