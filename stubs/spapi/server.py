@@ -101,7 +101,7 @@ def item_offers(request):
                "Points": {"PointsNumber": o["Points"], "PointsMonetaryValue": money(o["Points"])},
                "ShippingTime": o["ShippingTime"], "ShipsFrom": {"Country": o["ShipsFrom"]},
                "PrimeInformation": {"IsPrime": o["IsPrime"], "IsNationalPrime": o["IsPrime"]},
-               "IsFulfilledByAmazon": o["IsFulfilledByAmazon"], "IsBuyBoxWinner": False, "IsFeaturedMerchant": False,
+               "IsFulfilledByAmazon": o["IsFulfilledByAmazon"],
                "SellerFeedbackRating": {"FeedbackCount": o["FeedbackCount"], "SellerPositiveFeedbackRating": o["SellerPositiveFeedbackRating"]}}
               for o in data["offers"] if o["condition"].lower() == condition.lower()]
     summary = {"TotalOfferCount": len(data["offers"]), "ListPrice": money(data["ListPrice"]),
