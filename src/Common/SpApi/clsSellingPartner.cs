@@ -263,7 +263,7 @@ namespace common.spapi
                 for (int iRetry = 0; iRetry < 3; iRetry++)
                 {
                     sResult = await sClient.ExecuteAsync(sRequest);
-                    if (sResult.StatusCode != (HttpStatusCode)429)
+                    if (sResult.StatusCode != HttpStatusCode.TooManyRequests)
                     {
                         break;
                     }
