@@ -625,9 +625,9 @@ namespace common.spapi
                                             {
                                                 foreach (var p in jeIncludedComponents.EnumerateArray())
                                                 {
-                                                    if (p.TryGetProperty("value", out JsonElement Value))
+                                                    if (p.TryGetProperty("value", out JsonElement jeIncludedComponentsValue))
                                                     {
-                                                        tmp.included_components.Add(Value.GetString());
+                                                        tmp.included_components.Add(jeIncludedComponentsValue.GetString());
                                                     }
                                                 }
                                             }
@@ -638,9 +638,9 @@ namespace common.spapi
                                                 tmp.list_price = jeListPriceValue.GetDecimal();
                                             }
 
-                                            if (jeAttributes.TryGetProperty("model_name", out JsonElement jeModelName) && jeModelName.ValueKind == JsonValueKind.Array && jeModelName.GetArrayLength() > 0 && jeModelName[0].TryGetProperty("value", out JsonElement jeValueModelName))
+                                            if (jeAttributes.TryGetProperty("model_name", out JsonElement jeModelName) && jeModelName.ValueKind == JsonValueKind.Array && jeModelName.GetArrayLength() > 0 && jeModelName[0].TryGetProperty("value", out JsonElement jeModelNameValue))
                                             {
-                                                tmp.model_name = jeValueModelName.GetString();
+                                                tmp.model_name = jeModelNameValue.GetString();
                                             }
 
                                             // セット販売品士数 （item_package_quantity[0].value）
@@ -649,7 +649,7 @@ namespace common.spapi
                                                 tmp.item_package_quantity = jeItemPackageQuantityValue.GetInt32();
                                             }
                                             // ブランド （brand[0].value）
-                                            if (jeAttributes.TryGetProperty("brand", out JsonElement jebrand) && jebrand.ValueKind == JsonValueKind.Array && jebrand.GetArrayLength() > 0 && jebrand[0].TryGetProperty("value", out JsonElement jeBrandValue))
+                                            if (jeAttributes.TryGetProperty("brand", out JsonElement jeBrand) && jeBrand.ValueKind == JsonValueKind.Array && jeBrand.GetArrayLength() > 0 && jeBrand[0].TryGetProperty("value", out JsonElement jeBrandValue))
                                             {
                                                 tmp.brand = jeBrandValue.GetString();
                                             }
@@ -809,9 +809,9 @@ namespace common.spapi
                                                     tmp.relationships.childAsins.Add(p.GetString());
                                                 }
                                             }
-                                            if (jeRelationship[0].TryGetProperty("variationTheme", out JsonElement jeVariationTheme) && jeVariationTheme.TryGetProperty("attributes", out JsonElement jeAttributes2) && jeAttributes2.ValueKind == JsonValueKind.Array && jeAttributes2.GetArrayLength() > 0)
+                                            if (jeRelationship[0].TryGetProperty("variationTheme", out JsonElement jeVariationTheme) && jeVariationTheme.TryGetProperty("attributes", out JsonElement jeVariationThemeAttributes) && jeVariationThemeAttributes.ValueKind == JsonValueKind.Array && jeVariationThemeAttributes.GetArrayLength() > 0)
                                             {
-                                                foreach (var q in jeAttributes2.EnumerateArray())
+                                                foreach (var q in jeVariationThemeAttributes.EnumerateArray())
                                                 {
                                                     tmp.relationships.attributes.Add(q.GetString());
                                                 }
